@@ -178,6 +178,13 @@ namespace LuchRenderPlugin
             // API Key button
             var apiAction = ui.CreateAction();
             apiAction.DisplayName = "API ключ";
+            string keyIconPath = Path.Combine(pluginFolder, "key.png");
+            if (File.Exists(keyIconPath))
+            {
+                var keyIcon = ui.CreateImage();
+                keyIcon.LoadFromFile(keyIconPath);
+                apiAction.Icon = keyIcon;
+            }
             // This action is never added as its own tool button; it appears only as the last item
             // of the format dropdown.
             var apiSource = new ActionEventSource(apiAction);
@@ -703,7 +710,7 @@ namespace LuchRenderPlugin
                 // neither, the answer is "not minimized".
                 IntPtr hwnd = Process.GetCurrentProcess().MainWindowHandle;
                 if (hwnd == IntPtr.Zero)
-                    hwnd = _rengaApp.GetMainWindowHandle();
+                    hwnd = new System.IntPtr(_rengaApp.GetMainWindowHandle());
                 if (hwnd == IntPtr.Zero) return false;
                 // A hidden main window counts as minimized too, so the mask also hides when
                 // Renga's window is not visible.
