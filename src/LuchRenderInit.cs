@@ -145,11 +145,10 @@ namespace LuchRenderPlugin
                     }
                 }
 
-                // The error text names renga.html, but the file actually checked is renga3d.html.
                 string htmlPath = Path.Combine(pluginFolder, "renga3d.html");
                 if (!File.Exists(htmlPath))
                 {
-                    ui.ShowMessageBox(MessageIcon.MessageIcon_Error, "Ошибка", "Файл веб-интерфейса renga.html не найден!");
+                    ui.ShowMessageBox(MessageIcon.MessageIcon_Error, "Ошибка", "Файл веб-интерфейса renga3d.html не найден!");
                     return;
                 }
 
