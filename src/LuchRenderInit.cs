@@ -425,7 +425,7 @@ namespace LuchRenderPlugin
         private readonly List<ActionEventSource> _eventSources = new List<ActionEventSource>();
         /// <summary>
         /// Shared by the mask, the menu checks and the render window; changed only by the ratio
-        /// items and the orientation button.
+        /// items, the orientation button and the frame panel.
         /// </summary>
         private string _lastOrientation = "landscape";
         private string _lastRatio = "16:9";
@@ -653,6 +653,23 @@ namespace LuchRenderPlugin
                 {
                     _cropOverlay = new CropOverlayWindow();
                     _cropOverlay.Show();
+                }
+                // Панель рамки создаётся один раз, как и сама маска.
+                if (_cropControl == null)
+                {
+                    _cropControl = new CropControlWindow();
+                    _cropControl.Changed += () =>
+                    {
+                        _lastOrientation = _cropControl.Orientation;
+                        _lastRatio = _cropControl.Ratio;
+                        UpdateRatioChecks();
+                        PluginLog.Write($"frame: соотношение {_lastRatio} ({_lastOrientation})");
+                        UpdateCropGeometry();
+                        if (_currentWebWindow != null)
+                            _currentWebWindow.SetCropSelection(_lastOrientation, _lastRatio);
+                    };
+                    _cropControl.Closed2 += HideCropFrame;
+                    _cropControl.Show();
                 }
                 StartCropUi();
                 UpdateCropUi();
