@@ -13,7 +13,7 @@ namespace LuchRenderPlugin.Tests
         [Fact]
         public void Initialize_BuildsToolbarOnPrimaryPanel()
         {
-            string pluginFolder = Directory.CreateTempSubdirectory().FullName;
+            string pluginFolder = Directory.CreateDirectory(Path.Combine(TestSetup.DataFolder, "plugin")).FullName;
             File.WriteAllBytes(Path.Combine(pluginFolder, "key.png"), new byte[] { 1 });
 
             Assert.True(new LuchRenderInit().Initialize(pluginFolder));

@@ -11,7 +11,8 @@ namespace LuchRenderPlugin.Tests
     internal static class TestSetup
     {
         /// <summary>%AppData%\LuchRender of this test run.</summary>
-        public static string DataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LuchRender");
+        public static string DataFolder => Directory.CreateDirectory(
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LuchRender")).FullName;
 
         // %AppData% is $XDG_CONFIG_HOME here: point it at a folder of this run.
         [ModuleInitializer]
