@@ -408,7 +408,7 @@ namespace LuchRenderPlugin
             {
                 timer.Stop();
                 string image = CaptureAndResizeRengaWindow(pluginFolder);
-                if (!string.IsNullOrEmpty(image))
+                if (!string.IsNullOrEmpty(image) && _currentWebWindow != null)
                     _currentWebWindow.UpdateImage(image);
                 if (_currentWebWindow != null)
                 {
@@ -1019,11 +1019,15 @@ namespace LuchRenderPlugin
         }
 
         /// <summary>
-        /// Closes the render and catalog windows and drops the event sources and the Renga object,
-        /// so no button handler stays referenced afterwards.
+        /// Closes the render and catalog windows and the mask windows, stops the mask timer and
+        /// drops the event sources and the Renga object, so no button handler stays referenced
+        /// afterwards.
         /// </summary>
         public void Stop()
         {
+            if (_cropTimer != null) _cropTimer.Stop();
+            if (_cropOverlay != null) { _cropOverlay.Close(); _cropOverlay = null; }
+            if (_cropControl != null) { _cropControl.Close(); _cropControl = null; }
             if (_catalogWindow != null)
             {
                 _catalogWindow.Close();

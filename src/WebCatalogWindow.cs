@@ -54,6 +54,7 @@ namespace LuchRenderPlugin
             _webView = new WebView2();
             Content = _webView;
             Loaded += OnLoaded;
+            Closed += (s, e) => PluginLog.Mirror = null;
         }
 
         private async void OnLoaded(object sender, RoutedEventArgs e)
@@ -87,7 +88,8 @@ namespace LuchRenderPlugin
                     "window.TEST_USER = " + JsString(_apiKey) + ";" +
                     "window.LUCH_PLUGIN = 'renga';");
 
-                // From here on every PluginLog.Write is also pushed into the page's log panel.
+                // From here until the window closes every PluginLog.Write is also pushed into the
+                // page's log panel.
                 // Write can be called from any thread, so the script is queued on the dispatcher,
                 // and every failure is swallowed so logging never throws back into its caller.
                 PluginLog.Mirror = text => {
@@ -209,7 +211,7 @@ namespace LuchRenderPlugin
                         // values; the catalogue metadata goes on to the Renga insert.
                         await ImportAsync(
                             () => ModelImporter.BuildObjOnServer(apiBase, userKey, modelId, quality, color, hue, saturation, brightness, title),
-                            title, cat, sub, brand, sizeMb, heightMm);
+                            title, cat, sub, brand, sizeMb, heightMm, rethrow: true);
                     }
                     catch (Exception objEx)
                     {
@@ -380,12 +382,12 @@ namespace LuchRenderPlugin
         /// <summary>
         /// Shared tail of every import. saveFile runs on the thread pool, and the await resumes on
         /// the window's dispatcher, so InsertIntoRenga and PostStatus run on the UI thread. Every
-        /// exception from saving or inserting is caught here, so callers never see one; the page
-        /// gets an error status and the window stays open.
+        /// exception from saving or inserting is caught here; the page gets an error status and
+        /// the window stays open, and only with rethrow does the caller see the exception too.
         /// </summary>
         private async System.Threading.Tasks.Task ImportAsync(System.Func<string> saveFile, string title,
             string category = null, string subcategory = null, string brand = null,
-            string sizeMb = null, string heightMm = null)
+            string sizeMb = null, string heightMm = null, bool rethrow = false)
         {
             try
             {
@@ -414,6 +416,7 @@ namespace LuchRenderPlugin
                 PluginLog.Error("import", ex);
                 Trace("ERROR import: " + ex.Message);
                 PostStatus("error", ex.Message);
+                if (rethrow) throw;
             }
         }
 
