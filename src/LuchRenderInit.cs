@@ -533,8 +533,7 @@ namespace LuchRenderPlugin
         // Отступы рамки от краёв клиентской области Renga (в экранных пикселях).
         private const int CropTop = 90;
         /// <summary>
-        /// These margins shape both the mask frame and the capture area; the capture uses CropTop,
-        /// CropLeft and CropRight, with a literal 2 for the bottom.
+        /// These margins shape both the mask frame and the capture area.
         /// </summary>
         private const int CropRight = 250;
         private const int CropLeft = 96;
@@ -927,21 +926,17 @@ namespace LuchRenderPlugin
                     ClientToScreen(targetHwnd, ref bottomRight);
 
                     // Снимаем только область внутри отступов рамки.
-                    int pnelTop = CropTop;
-                    int pnelBottom = 2;
-                    int pnelLeft = CropLeft;
-                    int pnelRight = CropRight;
                     // The capture origin moves inside the left and top margins, the same offsets
                     // the mask frame starts from.
-                    int x = topLeft.x + pnelLeft;
-                    int y = topLeft.y + pnelTop;
-                    int origW = bottomRight.x - topLeft.x - pnelLeft - pnelRight;
-                    int origH = bottomRight.y - topLeft.y - pnelTop - pnelBottom;
+                    int x = topLeft.x + CropLeft;
+                    int y = topLeft.y + CropTop;
+                    int origW = bottomRight.x - topLeft.x - CropLeft - CropRight;
+                    int origH = bottomRight.y - topLeft.y - CropTop - CropBottom;
 
                     // Adding the margins back yields the full client size; it is stored before the
                     // size check below, so a too-small view still updates it.
-                    _lastClientW = origW + pnelLeft + pnelRight;
-                    _lastClientH = origH + pnelTop + pnelBottom;
+                    _lastClientW = origW + CropLeft + CropRight;
+                    _lastClientH = origH + CropTop + CropBottom;
 
                     // An empty string tells both callers that the capture failed, and they show a
                     // warning or keep the old image.
@@ -960,30 +955,30 @@ namespace LuchRenderPlugin
                             g.CopyFromScreen(x, y, 0, 0, new System.Drawing.Size(origW, origH));
                         }
 
-                        int w32 = maxWH;
-                        int h32 = maxWH;
+                        int scaledW = maxWH;
+                        int scaledH = maxWH;
 
-                        // Example: a 1574×988 capture gives w32 = 2400 and h32 =
+                        // Example: a 1574×988 capture gives scaledW = 2400 and scaledH =
                         // (int)(988/1574×2400) = 1506; a square capture takes the else branch and
                         // becomes 2400×2400.
                         if (origW > origH)
                         {
-                            w32 = maxWH;
-                            h32 = (int)((double)origH / origW * maxWH);
+                            scaledW = maxWH;
+                            scaledH = (int)((double)origH / origW * maxWH);
                         }
                         else
                         {
-                            h32 = maxWH;
-                            w32 = (int)((double)origW / origH * maxWH);
+                            scaledH = maxWH;
+                            scaledW = (int)((double)origW / origH * maxWH);
                         }
 
-                        using (Bitmap scaled = new Bitmap(w32, h32))
+                        using (Bitmap scaled = new Bitmap(scaledW, scaledH))
                         {
                             string capturePath = Path.Combine(appFolder, "debug_render.jpg");
                             using (Graphics g = Graphics.FromImage(scaled))
                             {
                                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                                g.DrawImage(src, 0, 0, w32, h32);
+                                g.DrawImage(src, 0, 0, scaledW, scaledH);
                             }
                             // The JPEG is overwritten with the same name on every capture; only
                             // the PNG string below is returned.
