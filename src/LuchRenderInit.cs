@@ -769,7 +769,7 @@ namespace LuchRenderPlugin
 
                 // Fits the largest rectangle of this aspect into the client area minus the
                 // margins, centred in it.
-                double outerR = AspectFor(_lastRatio);
+                double aspect = AspectFor(_lastRatio);
                 
                 // Example: a 1920×1080 client gives availW = 1920−96−250 = 1574 and availH =
                 // 1080−90−2 = 988.
@@ -777,23 +777,24 @@ namespace LuchRenderPlugin
                 double availH = ch - CropTop - CropBottom;
                 if (availW <= 4 || availH <= 4) return;
 
-                // Width-first fit: for 16:9, pinH = 1574/1.778 ≈ 885.4 fits 988; for 1:1, pinH =
-                // 1574 > 988, so pinH = 988 and pinW = 988.
-                double pinW = availW;
-                double pinH = pinW / outerR;
-                if (pinH > availH)
+                // Width-first fit: for 16:9, frameH = 1574/1.778 ≈ 885.4 fits 988; for 1:1,
+                // frameH = 1574 > 988, so frameH = 988 and frameW = 988.
+                double frameW = availW;
+                double frameH = frameW / aspect;
+                if (frameH > availH)
                 {
-                    pinH = availH;
-                    pinW = pinH * outerR;
+                    frameH = availH;
+                    frameW = frameH * aspect;
                 }
-                // Centres the frame in the free space: for 1:1 above, wcL = 96 + (1574−988)/2 =
-                // 389 and wcT = 90; for 16:9, wcL = 96 and wcT ≈ 141.3.
-                double wcL = CropLeft + (availW - pinW) / 2.0;
-                double wcT = CropTop + (availH - pinH) / 2.0;
+                // Centres the frame in the free space: for 1:1 above, frameLeft = 96 +
+                // (1574−988)/2 = 389 and frameTop = 90; for 16:9, frameLeft = 96 and frameTop ≈
+                // 141.3.
+                double frameLeft = CropLeft + (availW - frameW) / 2.0;
+                double frameTop = CropTop + (availH - frameH) / 2.0;
 
                 // Offsets are relative to the client area's top-left corner, which is passed
                 // separately in screen pixels.
-                _cropOverlay.Place(cx, cy, cw, ch, wcL, wcT, pinW, pinH);
+                _cropOverlay.Place(cx, cy, cw, ch, frameLeft, frameTop, frameW, frameH);
 
                 if (_cropControl != null)
                     _cropControl.PlaceBottomLeft(cx, cy, ch);
