@@ -1,7 +1,7 @@
 /*
  * Floating dark panel with an orientation list, an aspect-ratio list and an off button, reporting
- * through the Changed and Closed2 events. Listeners respond by reading Orientation, Ratio and
- * Aspect. Switching orientation swaps the ratio preset list and reselects its second entry, so
+ * through the Changed and OffClicked events. Listeners respond by reading Orientation, Ratio
+ * and Aspect. Switching orientation swaps the ratio preset list and reselects its second entry, so
  * Changed can fire several times for one user action. Placement goes through Win32 SetWindowPos
  * once the native handle exists, and falls back to WPF Left and Top before that.
  */
@@ -36,7 +36,7 @@ namespace LuchRenderPlugin
         /// <summary>
         /// Raised only by the off button; the panel does not hide itself.
         /// </summary>
-        public event Action Closed2;
+        public event Action OffClicked;
 
         /// <summary>
         /// Any index other than 1, including -1 for no selection, counts as landscape.
@@ -86,7 +86,7 @@ namespace LuchRenderPlugin
             _ratio.SelectionChanged += delegate { Raise(); };
             // The handler is copied to a local before the null check, so an unsubscribe between
             // check and call cannot leave a null to invoke. Raise uses the same pattern.
-            off.Click += delegate { var h = Closed2; if (h != null) h(); };
+            off.Click += delegate { var h = OffClicked; if (h != null) h(); };
 
             Grid.SetColumn(_orientation, 0); grid.Children.Add(_orientation);
             Grid.SetColumn(_ratio, 1); grid.Children.Add(_ratio);

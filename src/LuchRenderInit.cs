@@ -667,7 +667,7 @@ namespace LuchRenderPlugin
                         if (_currentWebWindow != null)
                             _currentWebWindow.SetCropSelection(_lastOrientation, _lastRatio);
                     };
-                    _cropControl.Closed2 += HideCropFrame;
+                    _cropControl.OffClicked += HideCropFrame;
                     _cropControl.Show();
                 }
                 StartCropUi();
