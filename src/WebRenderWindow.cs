@@ -144,7 +144,7 @@ namespace LuchRenderPlugin
 
                 await _webView.EnsureCoreWebView2Async(env);
 
-                // 2. Слушатель сообщений из JS (кнопка "Перерисовать")
+                // Слушатель сообщений из JS (кнопка "Перерисовать")
                 _webView.CoreWebView2.WebMessageReceived += (s, args) =>
                 {
                     // Only the exact string refresh_render triggers the host callback; other
@@ -156,7 +156,7 @@ namespace LuchRenderPlugin
                     }
                 };
 
-                // 3. Подготовка и загрузка страницы.
+                // Подготовка и загрузка страницы.
                 await _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                     $"window.REVIT_API_KEY = '{_apiKey}'; window.TEST_USER = '{_apiKey}';");
 
