@@ -299,10 +299,10 @@ namespace LuchRenderPlugin
                 }
 
                 // A disabled action used as a group title in the dropdown.
-                var h = ui.CreateAction();
-                h.DisplayName = title;
-                h.Enabled = false;
-                formatDd.AddAction(h);
+                var header = ui.CreateAction();
+                header.DisplayName = title;
+                header.Enabled = false;
+                formatDd.AddAction(header);
 
                 foreach (var r in list)
                 {

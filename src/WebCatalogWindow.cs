@@ -16,7 +16,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System.IO;
 using System.Text;
-using LuchRenderPlugin;
 
 namespace LuchRenderPlugin
 {
@@ -542,28 +541,28 @@ namespace LuchRenderPlugin
             if (idx < 0)
                 return string.Empty;
 
-            int colon = idx + token.Length;
-            while (colon < json.Length && char.IsWhiteSpace(json[colon])) colon++;
-            if (colon >= json.Length || json[colon] != ':')
+            int pos = idx + token.Length;
+            while (pos < json.Length && char.IsWhiteSpace(json[pos])) pos++;
+            if (pos >= json.Length || json[pos] != ':')
                 return string.Empty;
-            colon++;
-            while (colon < json.Length && char.IsWhiteSpace(json[colon])) colon++;
-            if (colon >= json.Length || json[colon] != '"')
+            pos++;
+            while (pos < json.Length && char.IsWhiteSpace(json[pos])) pos++;
+            if (pos >= json.Length || json[pos] != '"')
                 return string.Empty;
 
-            colon++;
+            pos++;
 
             var sb = new StringBuilder();
             // Reads up to the first unescaped quote; a value cut off by the end of the text
             // returns what was read so far.
-            while (colon < json.Length)
+            while (pos < json.Length)
             {
-                char ch = json[colon++];
+                char ch = json[pos++];
                 if (ch == '\\')
                 {
-                    if (colon >= json.Length)
+                    if (pos >= json.Length)
                         break;
-                    char esc = json[colon++];
+                    char esc = json[pos++];
                     switch (esc)
                     {
                         case 'n': sb.Append('\n'); break;
@@ -572,14 +571,14 @@ namespace LuchRenderPlugin
                         case 'b': sb.Append('\b'); break;
                         case 'f': sb.Append('\f'); break;
                         case 'u':
-                            if (colon + 3 < json.Length)
+                            if (pos + 3 < json.Length)
                             {
                                 int code;
-                                if (int.TryParse(json.Substring(colon, 4), System.Globalization.NumberStyles.HexNumber,
+                                if (int.TryParse(json.Substring(pos, 4), System.Globalization.NumberStyles.HexNumber,
                                     System.Globalization.CultureInfo.InvariantCulture, out code))
                                 {
                                     sb.Append((char)code);
-                                    colon += 4;
+                                    pos += 4;
                                 }
                             }
                             break;
