@@ -1,7 +1,7 @@
 /*
  * Floating dark panel with an orientation list, an aspect-ratio list and an off button, reporting
- * through the Changed and OffClicked events. Listeners respond by reading Orientation, Ratio
- * and Aspect. Switching orientation swaps the ratio preset list and reselects its second entry, so
+ * through the Changed and OffClicked events. Listeners respond by reading Orientation, Ratio and
+ * Aspect. Switching orientation swaps the ratio preset list and reselects its second entry, so
  * Changed can fire several times for one user action. Placement goes through Win32 SetWindowPos
  * once the native handle exists, and falls back to WPF Left and Top before that.
  */
